@@ -152,8 +152,8 @@ namespace ELROTOR.KD.MeasureDataTransfer
                     this.Logger.Debug("Database Opened");
                     
 
-                    // Runs on the newly opened connection before any queue work sees IsConnected
-                    // as true.
+                    // Runs inside Open, under the lock DoProcessTerminalData takes, so queue work
+                    // waits until the clock is set.
                     using (var cmd = new SqlCommand("MES.usp_SmartApp_GetDateTime", _Connection)) 
                     {
                         using (var da = new SqlDataAdapter(cmd)) {
@@ -251,24 +251,27 @@ namespace ELROTOR.KD.MeasureDataTransfer
 
 
         /// <summary>
-        /// Shares the single connection with the clock-sync handler; errors propagate to the
-        /// caller, which decides whether to drop or retry the entry.
+        /// Shares the single connection with the clock-sync handler, so it waits on Open's lock;
+        /// errors propagate to the caller, which decides whether to drop or retry the entry.
         /// </summary>
         public void DoProcessTerminalData(string systemCode, string terminalID, string data,  
             string fileName, DateTime now, int timeout)
         {
-            using (var cmd = new SqlCommand("MES.usp_SmartApp_DoMakeMeasureData", _Connection)) {
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandTimeout = timeout;
+            lock (_SyncObject)
+            {
+                using (var cmd = new SqlCommand("MES.usp_SmartApp_DoMakeMeasureData", _Connection)) {
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandTimeout = timeout;
 
-                cmd.Parameters.AddWithValue("@pSystemCode", systemCode);
-                cmd.Parameters.AddWithValue("@pTerminalID", terminalID);
-                cmd.Parameters.AddWithValue("@pFileName", fileName);
-                cmd.Parameters.AddWithValue("@pUtcOffset", _UtcOffset);
-                cmd.Parameters.AddWithValue("@pData", data);
-                cmd.Parameters.AddWithValue("@pProcessDateTime", now);
+                    cmd.Parameters.AddWithValue("@pSystemCode", systemCode);
+                    cmd.Parameters.AddWithValue("@pTerminalID", terminalID);
+                    cmd.Parameters.AddWithValue("@pFileName", fileName);
+                    cmd.Parameters.AddWithValue("@pUtcOffset", _UtcOffset);
+                    cmd.Parameters.AddWithValue("@pData", data);
+                    cmd.Parameters.AddWithValue("@pProcessDateTime", now);
 
-                cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
     }
