@@ -182,67 +182,77 @@ namespace ELROTOR.KD.MeasureDataTransfer
         /// </summary>
         private void QueueCall(object state)
         {
-            _QueueTimer.Change(-1, -1);
-
-            if (_DataManager.IsConnected)
+            // Holding the lock for the whole call lets OnStop wait for a running call; a call
+            // that fires after OnStop finds _DataManager cleared and leaves the timer stopped.
+            lock (_lockObject)
             {
-                // Three failures in a row lead to a full rebuild of the connection instead of
-                // further retries on the same one.
-                if (_DatabaseTryCount >= 3)
+                if (_DataManager == null)
                 {
-                    _DatabaseTryCount = 0;
-                    _DataManager.Stop();
-                    System.Threading.Thread.Sleep(3000);
-                    _Log.Info("Database ReStart");
-
-                    var offset = this.GetUtcOffset();
-
-                    _DataManager.Start(string.Format("Data Source={0};initial Catalog={1};User ID={2};Password={3}",
-                        DBServer, DBName, DBUser, DBPasssword), offset);
-
-                    _QueueTimer.Change(this.QueueInterval, -1);
                     return;
                 }
 
-                lock (_lockObject)
+                _QueueTimer.Change(-1, -1);
+
+                if (_DataManager.IsConnected)
                 {
-                    try
+                    // Three failures in a row lead to a full rebuild of the connection instead of
+                    // further retries on the same one.
+                    if (_DatabaseTryCount >= 3)
                     {
-                        if (_FileQueue.Count > 0)
-                        {
-                            var fi = (QueueItemInfo)_FileQueue.Peek();
-                            _Log.Debug(string.Format("Call DoProcessTerminalData :\t{0}", fi.Packet));
-                            _DataManager.DoProcessTerminalData(this.SystemCode, this.TerminalID, fi.Packet,
-                                fi.FileName, fi.ScanDateTime, this.CommandTimeout);
-                            _FileQueue.Dequeue();
+                        _DatabaseTryCount = 0;
+                        _DataManager.Stop();
+                        System.Threading.Thread.Sleep(3000);
+                        _Log.Info("Database ReStart");
 
-                            _DatabaseTryCount = 0;
-                        }
+                        var offset = this.GetUtcOffset();
+
+                        _DataManager.Start(string.Format("Data Source={0};initial Catalog={1};User ID={2};Password={3}",
+                            DBServer, DBName, DBUser, DBPasssword), offset);
+
+                        _QueueTimer.Change(this.QueueInterval, -1);
+                        return;
                     }
-                    catch (SqlException sqlex)
-                    {
-                        _Log.Error("Except on DoProcessTerminalData", sqlex);
 
-                        // Severity 15 is treated as an error the data itself causes, so the entry
-                        // is dropped to keep one bad line from blocking the queue; other errors
-                        // keep it and count toward the restart.
-                        if (sqlex.Class == 15)
+                    lock (_lockObject)
+                    {
+                        try
                         {
-                            _FileQueue.Dequeue();
+                            if (_FileQueue.Count > 0)
+                            {
+                                var fi = (QueueItemInfo)_FileQueue.Peek();
+                                _Log.Debug(string.Format("Call DoProcessTerminalData :\t{0}", fi.Packet));
+                                _DataManager.DoProcessTerminalData(this.SystemCode, this.TerminalID, fi.Packet,
+                                    fi.FileName, fi.ScanDateTime, this.CommandTimeout);
+                                _FileQueue.Dequeue();
+
+                                _DatabaseTryCount = 0;
+                            }
                         }
-                        else
+                        catch (SqlException sqlex)
                         {
-                            _DatabaseTryCount++;
+                            _Log.Error("Except on DoProcessTerminalData", sqlex);
+
+                            // Severity 15 is treated as an error the data itself causes, so the entry
+                            // is dropped to keep one bad line from blocking the queue; other errors
+                            // keep it and count toward the restart.
+                            if (sqlex.Class == 15)
+                            {
+                                _FileQueue.Dequeue();
+                            }
+                            else
+                            {
+                                _DatabaseTryCount++;
+                            }
                         }
                     }
                 }
-            }
-            else
-            {
-                _Log.Debug("DataManager was not connected");
-            }
+                else
+                {
+                    _Log.Debug("DataManager was not connected");
+                }
 
-            _QueueTimer.Change(this.QueueInterval, -1);
+                _QueueTimer.Change(this.QueueInterval, -1);
+            }
         }
 
         /// <summary>
@@ -251,9 +261,12 @@ namespace ELROTOR.KD.MeasureDataTransfer
         /// </summary>
         protected override void OnStop()
         {
-            _QueueTimer.Change(-1, -1);
-            _DataManager.Stop();
-            _DataManager = null;
+            lock (_lockObject)
+            {
+                _QueueTimer.Change(-1, -1);
+                _DataManager.Stop();
+                _DataManager = null;
+            }
 
             base.OnStop();
         }
