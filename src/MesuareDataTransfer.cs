@@ -213,36 +213,33 @@ namespace ELROTOR.KD.MeasureDataTransfer
                         return;
                     }
 
-                    lock (_lockObject)
+                    try
                     {
-                        try
+                        if (_FileQueue.Count > 0)
                         {
-                            if (_FileQueue.Count > 0)
-                            {
-                                var fi = (QueueItemInfo)_FileQueue.Peek();
-                                _Log.Debug(string.Format("Call DoProcessTerminalData :\t{0}", fi.Packet));
-                                _DataManager.DoProcessTerminalData(this.SystemCode, this.TerminalID, fi.Packet,
-                                    fi.FileName, fi.ScanDateTime, this.CommandTimeout);
-                                _FileQueue.Dequeue();
+                            var fi = (QueueItemInfo)_FileQueue.Peek();
+                            _Log.Debug(string.Format("Call DoProcessTerminalData :\t{0}", fi.Packet));
+                            _DataManager.DoProcessTerminalData(this.SystemCode, this.TerminalID, fi.Packet,
+                                fi.FileName, fi.ScanDateTime, this.CommandTimeout);
+                            _FileQueue.Dequeue();
 
-                                _DatabaseTryCount = 0;
-                            }
+                            _DatabaseTryCount = 0;
                         }
-                        catch (SqlException sqlex)
-                        {
-                            _Log.Error("Except on DoProcessTerminalData", sqlex);
+                    }
+                    catch (SqlException sqlex)
+                    {
+                        _Log.Error("Except on DoProcessTerminalData", sqlex);
 
-                            // Severity 15 is treated as an error the data itself causes, so the entry
-                            // is dropped to keep one bad line from blocking the queue; other errors
-                            // keep it and count toward the restart.
-                            if (sqlex.Class == 15)
-                            {
-                                _FileQueue.Dequeue();
-                            }
-                            else
-                            {
-                                _DatabaseTryCount++;
-                            }
+                        // Severity 15 is treated as an error the data itself causes, so the entry
+                        // is dropped to keep one bad line from blocking the queue; other errors
+                        // keep it and count toward the restart.
+                        if (sqlex.Class == 15)
+                        {
+                            _FileQueue.Dequeue();
+                        }
+                        else
+                        {
+                            _DatabaseTryCount++;
                         }
                     }
                 }
