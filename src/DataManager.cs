@@ -168,8 +168,11 @@ namespace ELROTOR.KD.MeasureDataTransfer
                             {
                                 // Expects at least one row with a "Now" column in a form
                                 // DateTime.Parse reads under the current culture; an empty result
-                                // throws and is logged.
-                                SetLocalTime(DateTime.Parse(data.Rows[0]["Now"].ToString()));
+                                // throws and is logged, as does a clock the process may not set.
+                                if (!SetLocalTime(DateTime.Parse(data.Rows[0]["Now"].ToString())))
+                                {
+                                    throw new Win32Exception();
+                                }
                                 this.Logger.Debug("Set DateTime");
 
                             }

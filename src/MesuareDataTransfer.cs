@@ -242,6 +242,11 @@ namespace ELROTOR.KD.MeasureDataTransfer
                             _DatabaseTryCount++;
                         }
                     }
+                    catch (Exception ex)
+                    {
+                        // Any other error keeps the entry and leaves the timer to be rearmed below.
+                        _Log.Error("Except on DoProcessTerminalData", ex);
+                    }
                 }
                 else
                 {
@@ -261,6 +266,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
             lock (_lockObject)
             {
                 _QueueTimer.Change(-1, -1);
+                _QueueTimer.Dispose();
                 _DataManager.Stop();
                 _DataManager = null;
             }
@@ -273,7 +279,8 @@ namespace ELROTOR.KD.MeasureDataTransfer
 
         /// <summary>
         /// A file is backed up after its lines are queued; if the same name comes up three scans in
-        /// a row, it is backed up without being read again.
+        /// a row, it is backed up without being read again. A backup that succeeds clears the
+        /// name, so the next file under it is read.
         /// </summary>
         protected override void OnFileScanned(string[] files)
         {
@@ -386,6 +393,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
                 // if the target exists.
                 if (File.Exists(destFile)) { File.Delete(destFile); }
                 File.Move(file, destFile);
+                _LastFileName = "";
             }
             catch (Exception ex)
             {

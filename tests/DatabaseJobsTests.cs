@@ -59,7 +59,10 @@ namespace ELROTOR.KD.MeasureDataTransfer.Tests
                 File.WriteAllLines(Path.Combine(watcher.WatchPath, "m4.txt"), new[] { "kept" });
                 watcher.Start();
                 Host.WaitFor(() => Host.Logged("Database ReStart") > 0 && Host.Logged("Database Opened") > 1);
+                // Stopped while the next rebuild waits between closing and opening.
+                Host.WaitFor(() => Host.Logged("Database Closed") > 1);
                 watcher.Stop();
+                Assert.Equal(2, Host.Logged("Database ReStart"));
 
                 Assert.Empty(server.Calls());
                 Assert.Equal("kept", ((QueueItemInfo)Host.Queue("DbT3").Peek()).Packet);

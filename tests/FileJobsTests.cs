@@ -14,21 +14,28 @@ namespace ELROTOR.KD.MeasureDataTransfer.Tests
     public class FileJobsTests
     {
         [Fact]
-        public void ScannedLinesWaitInQueueFileAfterStopAndFileIsBackedUp()
+        public void ScannedLinesWaitInQueueFileAfterStopAndFilesAreBackedUp()
         {
             var watcher = Host.NewWatcher("FileT1", Host.FreePort());
             watcher.LogLevel = LogLevels.Info;
-            File.WriteAllLines(Path.Combine(watcher.WatchPath, "m1.txt"), new[] { "first", "second" });
             watcher.Start();
             Assert.Equal(Level.Info, ((Hierarchy)LogManager.GetRepository()).Root.Level);
             var backup = Path.Combine(watcher.BackupPath, DateTime.Today.ToString("yyyy-MM"),
                 DateTime.Today.ToString("yyyy-MM-dd"), "m1.txt");
-            Host.WaitFor(() => File.Exists(backup));
+            // Four files in turn under one name, each written once the last is backed up.
+            var lines = new[] { "first", "second", "third", "fourth", "fifth", "sixth", "seventh", "eighth" };
+            for (int i = 0; i < lines.Length; i += 2)
+            {
+                var file = Path.Combine(watcher.BackupPath, "m1.txt");
+                File.WriteAllLines(file, new[] { lines[i], lines[i + 1] });
+                File.Move(file, Path.Combine(watcher.WatchPath, "m1.txt"));
+                Host.WaitFor(() => File.Exists(backup) && File.ReadAllLines(backup)[0] == lines[i]);
+            }
             watcher.Stop();
 
             var queue = Host.Queue("FileT1");
-            Assert.Equal(2, queue.Count);
-            foreach (var line in new[] { "first", "second" })
+            Assert.Equal(8, queue.Count);
+            foreach (var line in lines)
             {
                 var item = (QueueItemInfo)queue.Dequeue();
                 Assert.Equal(new[] { "FileT1", line, "m1.txt" }, new[] { item.TerminalID, item.Packet, item.FileName });
