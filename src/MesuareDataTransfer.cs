@@ -191,7 +191,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
                     return;
                 }
 
-                _QueueTimer.Change(-1, -1);
+                _QueueTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 if (_DataManager.IsConnected)
                 {
@@ -209,7 +209,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
                         _DataManager.Start(string.Format("Data Source={0};initial Catalog={1};User ID={2};Password={3}",
                             DBServer, DBName, DBUser, DBPasssword), offset);
 
-                        _QueueTimer.Change(this.QueueInterval, -1);
+                        _QueueTimer.Change(this.QueueInterval, Timeout.Infinite);
                         return;
                     }
 
@@ -253,7 +253,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
                     _Log.Debug("DataManager was not connected");
                 }
 
-                _QueueTimer.Change(this.QueueInterval, -1);
+                _QueueTimer.Change(this.QueueInterval, Timeout.Infinite);
             }
         }
 
@@ -265,7 +265,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
         {
             lock (_lockObject)
             {
-                _QueueTimer.Change(-1, -1);
+                _QueueTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _QueueTimer.Dispose();
                 _DataManager.Stop();
                 _DataManager = null;
