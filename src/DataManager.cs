@@ -59,8 +59,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
         /// </summary>
         public static bool SetLocalTime(DateTime dateTime)
         {
-            SYSTEMTIME systemTime;
-            systemTime = new SYSTEMTIME();
+            SYSTEMTIME systemTime = new SYSTEMTIME();
             systemTime.year = (short)dateTime.Year;
             systemTime.month = (short)dateTime.Month;
             systemTime.day = (short)dateTime.Day;
