@@ -11,7 +11,7 @@ namespace ELROTOR.KD.MeasureDataTransfer
 {
     /// <summary>
     /// Fixed-size sequential layout so each queued item marshals to a constant byte size; ByValTStr
-    /// strings longer than SizeConst are cut off, so packets over 255 characters lose their tail.
+    /// strings are cut to SizeConst - 1 characters, so packets over 254 characters lose their tail.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct QueueItemInfo
